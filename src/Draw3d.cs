@@ -982,8 +982,9 @@ namespace Library
         }
 
         /// <summary>
-        /// This is the cross product (v1 - v2) × (v0 - v1), normalised. For counter-clockwise
-        /// points (0,0,0), (1,0,0), (0,1,0) it gives (0,0,1).
+        /// This is the cross product (v1 - v2) × (v0 - v1), normalised. For the points (0,0,0),
+        /// (1,0,0), (0,1,0) it gives (0,0,-1): the normal points to the side from which the
+        /// vertices are seen wound clockwise.
         /// </summary>
         void VectorNormal(ArrayList vertex, float[] n)
         {
@@ -1056,8 +1057,8 @@ namespace Library
             float half = length / 2.0f;
             int i_hs = v_high.Add(new Vector3d((float)(radius * Math.Sin(a_start)), +half, (float)(radius * Math.Cos(a_start))));
             int i_he = v_high.Add(new Vector3d((float)(radius * Math.Sin(a_stop)), +half, (float)(radius * Math.Cos(a_stop))));
-            int i_le = v_low.Add(new Vector3d((float)(radius * Math.Sin(a_stop)), -half, (float)(radius * Math.Cos(a_stop))));
             int i_ls = v_low.Add(new Vector3d((float)(radius * Math.Sin(a_start)), -half, (float)(radius * Math.Cos(a_start))));
+            int i_le = v_low.Add(new Vector3d((float)(radius * Math.Sin(a_stop)), -half, (float)(radius * Math.Cos(a_stop))));
             if ((mask & 0x01) != 0)
             {
                 ArrayList t = new ArrayList();
