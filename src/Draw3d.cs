@@ -323,8 +323,7 @@ namespace Library
             if (hdc != IntPtr.Zero)
             {
                 BITMAPINFO bi = new BITMAPINFO();
-                // The size of the whole BITMAPINFO, colour entry included, is written into biSize.
-                bi.bmiHeader.biSize = Marshal.SizeOf(bi);
+                bi.bmiHeader.biSize = Marshal.SizeOf(bi.bmiHeader);
                 bi.bmiHeader.biWidth = xsize;
                 // A positive height gives a bottom-up DIB, whose first row in memory is the bottom
                 // of the picture, matching the OpenGL origin at the lower left.
@@ -350,8 +349,11 @@ namespace Library
                     xdraw = xsize;
                     ydraw = ysize;
                 }
-                else throw new System.Exception("Library.Draw3d - Cannot make the bitmap");
-                // The throw above leaves this DC undeleted when the DIB cannot be made.
+                else
+                {
+                    DeleteDC(hdc);
+                    throw new System.Exception("Library.Draw3d - Cannot make the bitmap");
+                }
                 DeleteDC(hdc);
             }
             else throw new System.Exception("Library.Draw3d - Cannot make the device context");
@@ -692,10 +694,11 @@ namespace Library
                         }
                         else
                         {
+                            // Each cap takes one point a slice, its start, so that no point repeats
+                            // and the cap's normal is taken from three distinct points.
                             int a = v.Add(new Vector3d(-half, (float)(radius_from * Math.Sin(a_start)), (float)(radius_from * Math.Cos(a_start))));
                             int b = v.Add(new Vector3d(-half, (float)(radius_from * Math.Sin(a_stop)), (float)(radius_from * Math.Cos(a_stop))));
                             v_sides.Add(v[a]);
-                            v_sides.Add(v[b]);
                         }
                         if (radius_to == 0.0f)
                         {
@@ -705,11 +708,10 @@ namespace Library
                         {
                             int a = v.Add(new Vector3d(+half, (float)(radius_to * Math.Sin(a_stop)), (float)(radius_to * Math.Cos(a_stop))));
                             int b = v.Add(new Vector3d(+half, (float)(radius_to * Math.Sin(a_start)), (float)(radius_to * Math.Cos(a_start))));
-                            // The end vertices are added in swapped order so that the cap and the
-                            // quads keep a consistent winding; the first cap is reversed below for
-                            // the same reason.
+                            // The end vertices are added in swapped order so that the quads keep a
+                            // consistent winding; the first cap is reversed below so that both caps
+                            // face out.
                             v_bottom.Add(v[b]);
-                            v_bottom.Add(v[a]);
                         }
                         if ((mask & 0x01) != 0) DrawPolygon(v, color);
                     }
@@ -845,9 +847,9 @@ namespace Library
                             }
                             else
                             {
-                                // A wrapping wedge covers every slice above the start or below the
-                                // stop.
-                                if (slice_from > angle_from || slice_to <= angle_to) WedgeSlice(vertex_low, vertex_high, radius, length, color, mask, slice_from, slice_to);
+                                // A wrapping wedge covers every slice above the start, up to 2π, or
+                                // below the stop.
+                                if ((slice_from > angle_from && slice_to <= f_2pi) || slice_to <= angle_to) WedgeSlice(vertex_low, vertex_high, radius, length, color, mask, slice_from, slice_to);
                             }
                         }
                     }
@@ -1038,9 +1040,11 @@ namespace Library
         {
             float half = length / 2.0f;
             // Each wedge end adds the axis centre point to both cap outlines, so the caps close
-            // through the centre.
+            // through the centre; the start also adds its rim point, which the slices do not.
             v_low.Add(new Vector3d(0.0f, -half, 0.0f));
             v_high.Add(new Vector3d(0.0f, +half, 0.0f));
+            v_low.Add(new Vector3d((float)(radius * Math.Sin(a_start)), -half, (float)(radius * Math.Cos(a_start))));
+            v_high.Add(new Vector3d((float)(radius * Math.Sin(a_start)), +half, (float)(radius * Math.Cos(a_start))));
             if ((mask & 0x08) != 0)
             {
                 ArrayList t = new ArrayList();
@@ -1055,17 +1059,27 @@ namespace Library
         void WedgeSlice(ArrayList v_low, ArrayList v_high, float radius, float length, int color, int mask, float a_start, float a_stop)
         {
             float half = length / 2.0f;
-            int i_hs = v_high.Add(new Vector3d((float)(radius * Math.Sin(a_start)), +half, (float)(radius * Math.Cos(a_start))));
+            // A slice adds only its stop point to the cap outlines, and its start point only when
+            // it opens them, as the first slice of a wrapping wedge does. So no point repeats and
+            // the caps' normals are taken from distinct points; a slice of no width, which a stop
+            // on a slice boundary makes, adds nothing.
+            if (a_start == a_stop) return;
+            Vector3d hs = new Vector3d((float)(radius * Math.Sin(a_start)), +half, (float)(radius * Math.Cos(a_start)));
+            Vector3d ls = new Vector3d((float)(radius * Math.Sin(a_start)), -half, (float)(radius * Math.Cos(a_start)));
+            if (v_low.Count == 0)
+            {
+                v_high.Add(hs);
+                v_low.Add(ls);
+            }
             int i_he = v_high.Add(new Vector3d((float)(radius * Math.Sin(a_stop)), +half, (float)(radius * Math.Cos(a_stop))));
-            int i_ls = v_low.Add(new Vector3d((float)(radius * Math.Sin(a_start)), -half, (float)(radius * Math.Cos(a_start))));
             int i_le = v_low.Add(new Vector3d((float)(radius * Math.Sin(a_stop)), -half, (float)(radius * Math.Cos(a_stop))));
             if ((mask & 0x01) != 0)
             {
                 ArrayList t = new ArrayList();
-                t.Add(v_high[i_hs]);
+                t.Add(hs);
                 t.Add(v_high[i_he]);
                 t.Add(v_low[i_le]);
-                t.Add(v_low[i_ls]);
+                t.Add(ls);
                 DrawPolygon(t, color);
             }
         }

@@ -146,18 +146,31 @@ namespace Tests
                 // A cone along X from radius 10 down to its tip.
                 d.DrawCylinder(V(-25.0f, -30.0f, 0.0f), None, 10.0f, 0.0f, 40.0f, 16, Green, 3);
                 d.DrawSphere(V(30.0f, -30.0f, 0.0f), 10.0f, 16, 8, Blue);
+                // Cylinders turned so that the +X cap, then the -X cap, faces the viewer.
+                d.DrawCylinder(V(0.0f, 10.0f, 0.0f), List(Rotate(-90.0f, 0.0f, 1.0f, 0.0f)), 6.0f, 6.0f, 10.0f, 16, Green, 4);
+                d.DrawCylinder(V(0.0f, -10.0f, 0.0f), List(Rotate(90.0f, 0.0f, 1.0f, 0.0f)), 6.0f, 6.0f, 10.0f, 16, Green, 2);
             });
             AssertColor(255, 0, 0, At(front, -30.0f, 30.0f));
             AssertColor(0, 0, 0, At(front, 30.0f, 30.0f));
             AssertColor(0, 255, 0, At(front, -43.0f, -22.0f));
             AssertColor(0, 0, 0, At(front, -7.0f, -22.0f));
             AssertColor(0, 0, 255, At(front, 30.0f, -30.0f));
-            // Seen from +Y: a wedge from 5.5 to 0.8 radians wraps past 2π, around angle 0 (+Z).
+            // The caps are lit like a face toward the light.
+            AssertColor(0, 255, 0, At(front, 0.0f, 10.0f));
+            AssertColor(0, 255, 0, At(front, 0.0f, -10.0f));
+            // Seen from +Y, where angle 0 (+Z) points down: a wedge from 5.5 to 0.8 radians wraps
+            // past 2π; one from 5.5 to 0.3 in six slices ends within the first slice; a whole
+            // turn ends on the last slice boundary.
             Bitmap top = Render(List(Rotate(90.0f, 1.0f, 0.0f, 0.0f)), Light, 0, d =>
-                d.DrawWedge(V(0.0f, 0.0f, 0.0f), None, 40.0f, 10.0f, 5.5f, 0.8f, 24, Red, 31));
-            // The wrapped outline starts on a repeated vertex: no normal, so ambient light only.
-            AssertColor(115, 0, 0, At(top, 0.0f, -30.0f));
-            AssertColor(0, 0, 0, At(top, 0.0f, 30.0f));
+            {
+                d.DrawWedge(V(-25.0f, 0.0f, 0.0f), None, 20.0f, 10.0f, 5.5f, 0.8f, 24, Red, 31);
+                d.DrawWedge(V(25.0f, 0.0f, 0.0f), None, 20.0f, 10.0f, 5.5f, 0.3f, 6, Red, 31);
+                d.DrawWedge(V(0.0f, 0.0f, -30.0f), None, 15.0f, 10.0f, 0.0f, (float)(2.0 * Math.PI), 24, Red, 31);
+            });
+            AssertColor(255, 0, 0, At(top, -25.0f, -15.0f));
+            AssertColor(0, 0, 0, At(top, -25.0f, 15.0f));
+            AssertColor(0, 0, 0, At(top, 35.0f, -10.0f));
+            AssertColor(255, 0, 0, At(top, 0.0f, 30.0f));
         }
 
         [Fact]
