@@ -697,7 +697,7 @@ namespace Library
                             // Each cap takes one point a slice, its start, so that no point repeats
                             // and the cap's normal is taken from three distinct points.
                             int a = v.Add(new Vector3d(-half, (float)(radius_from * Math.Sin(a_start)), (float)(radius_from * Math.Cos(a_start))));
-                            int b = v.Add(new Vector3d(-half, (float)(radius_from * Math.Sin(a_stop)), (float)(radius_from * Math.Cos(a_stop))));
+                            v.Add(new Vector3d(-half, (float)(radius_from * Math.Sin(a_stop)), (float)(radius_from * Math.Cos(a_stop))));
                             v_sides.Add(v[a]);
                         }
                         if (radius_to == 0.0f)
@@ -706,7 +706,7 @@ namespace Library
                         }
                         else
                         {
-                            int a = v.Add(new Vector3d(+half, (float)(radius_to * Math.Sin(a_stop)), (float)(radius_to * Math.Cos(a_stop))));
+                            v.Add(new Vector3d(+half, (float)(radius_to * Math.Sin(a_stop)), (float)(radius_to * Math.Cos(a_stop))));
                             int b = v.Add(new Vector3d(+half, (float)(radius_to * Math.Sin(a_start)), (float)(radius_to * Math.Cos(a_start))));
                             // The end vertices are added in swapped order so that the quads keep a
                             // consistent winding; the first cap is reversed below so that both caps
