@@ -679,8 +679,8 @@ namespace Library
                     RotateSpace(rotate);
                     float half = length / 2.0f;
                     ArrayList v = new ArrayList();
-                    ArrayList v_sides = new ArrayList();
-                    ArrayList v_bottom = new ArrayList();
+                    ArrayList v_from = new ArrayList();
+                    ArrayList v_to = new ArrayList();
                     for (int i = 0; i < slice; i++)
                     {
                         // Slice i covers the angle range [2πi/slice, 2π(i+1)/slice]; with slice =
@@ -698,7 +698,7 @@ namespace Library
                             // and the cap's normal is taken from three distinct points.
                             int a = v.Add(new Vector3d(-half, (float)(radius_from * Math.Sin(a_start)), (float)(radius_from * Math.Cos(a_start))));
                             v.Add(new Vector3d(-half, (float)(radius_from * Math.Sin(a_stop)), (float)(radius_from * Math.Cos(a_stop))));
-                            v_sides.Add(v[a]);
+                            v_from.Add(v[a]);
                         }
                         if (radius_to == 0.0f)
                         {
@@ -711,16 +711,16 @@ namespace Library
                             // The end vertices are added in swapped order so that the quads keep a
                             // consistent winding; the first cap is reversed below so that both caps
                             // face out.
-                            v_bottom.Add(v[b]);
+                            v_to.Add(v[b]);
                         }
                         if ((mask & 0x01) != 0) DrawPolygon(v, color);
                     }
                     if ((mask & 0x02) != 0)
                     {
-                        v_sides.Reverse();
-                        DrawPolygon(v_sides, color);
+                        v_from.Reverse();
+                        DrawPolygon(v_from, color);
                     }
-                    if ((mask & 0x04) != 0) DrawPolygon(v_bottom, color);
+                    if ((mask & 0x04) != 0) DrawPolygon(v_to, color);
                     glPopMatrix();
                 }
             }
