@@ -331,8 +331,8 @@ namespace Library
                 bi.bmiHeader.biPlanes = 1;
                 bi.bmiHeader.biBitCount = 24;
                 bi.bmiHeader.biCompression = 0;
-                IntPtr plong = IntPtr.Zero;
-                hBitmap = CreateDIBSection(hdc, ref bi, 0, ref plong, IntPtr.Zero, 0);
+                IntPtr bits = IntPtr.Zero;
+                hBitmap = CreateDIBSection(hdc, ref bi, 0, ref bits, IntPtr.Zero, 0);
                 if (hBitmap != IntPtr.Zero)
                 {
                     // The DC is saved and restored around the fill so that the bitmap is selected
