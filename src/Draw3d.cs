@@ -1013,8 +1013,7 @@ namespace Library
         /// </summary>
         void RotateSpace(ArrayList rotate)
         {
-            int f = rotate.Count;
-            for (int i = 0; i < f; i++)
+            for (int i = 0; i < rotate.Count; i++)
             {
                 Rotate3d r = (Rotate3d)rotate[i];
                 glRotatef(r.angle, r.point.X, r.point.Y, r.point.Z);
